@@ -93,6 +93,10 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAccessor.DataModel
 
         private static string ToText(object value)
         {
+            if (value is AgentResult && (AgentResult)value == AgentResult.Success)
+            {
+                return "Success"; // Success, NORMAL_END and AgentSuccess are one value: write the same name always
+            }
             return value is DateTime ? ((DateTime)value).ToString("s", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading;
 using System.Xml;
+using Welbetor.IA.iPCS.ChronusENG.CIMAccessor;
 using Welbetor.IA.iPCS.ChronusENG.CIMAccessor.DataModel;
 using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AgentService.Collector;
 using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AgentService.DataModel;
@@ -170,7 +171,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.Utility
     }
 
     /// <summary>
-    /// 使用中のプロキシの障害をログに書く。
+    /// 使用中のプロキシの障害をログに書く。プロキシのチャネルが作れない(接続できない)時は通信エラー。
     /// </summary>
     public class CommunicationObserver : IDisposable
     {
@@ -179,11 +180,20 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.Utility
 
         public CommunicationObserver(ICommunicationObject communicationObject, ILogger logger)
         {
-            this.communicationObject = communicationObject;
             this.logger = logger;
-            if (communicationObject != null)
+            try
             {
-                communicationObject.Faulted += OnFaulted;
+                if (communicationObject != null)
+                {
+                    communicationObject.Faulted += OnFaulted;
+                    this.communicationObject = communicationObject;
+                }
+            }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                // Mono connects when the channel of the proxy is made: the agent cannot be reached.
+                throw new CIMAgentException(AgentResult.AgentError, ErrorCodeDetailCIMAgent.AgentServiceCommunicationError,
+                    "Cannot connect to the agent.", e);
             }
         }
 

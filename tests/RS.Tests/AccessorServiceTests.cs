@@ -45,7 +45,7 @@ namespace RS.Tests
             {
                 var reply = CallAccessor();
 
-                var station = Load(reply.Xml).DocumentElement;
+                var station = Services.Load(reply.Xml).DocumentElement;
                 Assert.Equal("StationInfo", station.Name);
                 Assert.Equal("Success", station.GetAttribute("Status"));
                 Assert.Equal("SCS0102", station.SelectSingleNode("SCSRevInf/StationName").InnerText);
@@ -70,7 +70,7 @@ namespace RS.Tests
             {
                 agent.Open();
                 args.AgentAddress = "localhost";
-                var station = Load(CallAccessor().Xml).DocumentElement;
+                var station = Services.Load(CallAccessor().Xml).DocumentElement;
 
                 Assert.Equal("Fail", station.GetAttribute("Status"));
                 var error = (XmlElement)station.SelectSingleNode("SCSRevInf/CIMException");
@@ -84,7 +84,7 @@ namespace RS.Tests
         {
             args.AgentAddress = "127.0.0.2";
             var reply = CallAccessor();
-            Assert.Equal("AgentError", Load(reply.Xml).DocumentElement.GetAttribute("Status"));
+            Assert.Equal("AgentError", Services.Load(reply.Xml).DocumentElement.GetAttribute("Status"));
             Assert.Empty(reply.Attachments);
 
             var accessor = new CIMAgentAccessorRS("127.0.0.2", new CIMAgentServiceProxyFactoryRS());
@@ -100,7 +100,7 @@ namespace RS.Tests
         {
             var reply = new CIMAccessorServiceRS(new NoRightsBroker()).GetSCSInfo(args);
 
-            var station = Load(reply.Xml).DocumentElement;
+            var station = Services.Load(reply.Xml).DocumentElement;
             Assert.Equal("StationInfo", station.Name);
             Assert.Equal("NO_AUTHORITY", station.GetAttribute("Status"));
             Assert.False(station.HasChildNodes);
@@ -128,13 +128,6 @@ namespace RS.Tests
                     channels.Abort();
                 }
             }
-        }
-
-        private static XmlDocument Load(string text)
-        {
-            var doc = new XmlDocument();
-            doc.LoadXml(text);
-            return doc;
         }
 
         private class NoRightsBroker : ICIMAgentAccessorBroker

@@ -43,7 +43,7 @@ namespace RS.Tests
         {
             Assert.Equal(AgentResult.Success, CallLicensedAgent(null, "L"));
 
-            var scs = Load(xml).DocumentElement;
+            var scs = Services.Load(xml).DocumentElement;
             Assert.Equal("SCSRevInf", scs.Name);
             Assert.Equal("SCS0102", scs["StationName"].InnerText);
             Assert.Equal("SSC60D", scs["StationType"].InnerText);
@@ -84,12 +84,12 @@ namespace RS.Tests
         {
             var executers = new CannedExecuterFactory { IomOutput = "Node :1\r\nSlot :3\r\n" };
             Assert.Equal(AgentResult.Success, CallLicensedAgent(executers, "L"));
-            Assert.Empty(Load(xml).SelectNodes("//IORevInf"));
+            Assert.Empty(Services.Load(xml).SelectNodes("//IORevInf"));
             Assert.Equal(new[] { "SCSRevInf.txt", "SCSRevInf.xml" }, attachments.Keys.OrderBy(k => k, StringComparer.Ordinal));
 
             var module = "<RevInfArgument><IO Type=\"FIO\" Name=\"FIO-1-3\" Domain=\"1\" Station=\"2\" ModuleType=\"SAI143\" Node=\"1\" Slot=\"3\" /></RevInfArgument>";
             Assert.Equal(AgentResult.Nodata, new SCSIOMRevInfCollector("", executers).GetInfo(module, out xml, out attachments));
-            Assert.Equal("SCSIoModuleFailed", Load(xml).DocumentElement.GetAttribute("ErrorCode"));
+            Assert.Equal("SCSIoModuleFailed", Services.Load(xml).DocumentElement.GetAttribute("ErrorCode"));
         }
 
         [Fact]
@@ -122,13 +122,6 @@ namespace RS.Tests
             {
                 return Services.CallAgent(string.Format(Services.Request, niuPosition), out xml, out attachments);
             }
-        }
-
-        private static XmlDocument Load(string text)
-        {
-            var doc = new XmlDocument();
-            doc.LoadXml(text);
-            return doc;
         }
     }
 }

@@ -155,6 +155,13 @@ namespace RS.Tests
             }
         }
 
+        public static System.Xml.XmlDocument Load(string xml)
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            return doc;
+        }
+
         public const string Request =
             "<RevInfArguments><Domain>1</Domain><Station>2</Station><AcquisitionMode>Recent</AcquisitionMode><Modules>" +
             "<FIO Name=\"FIO-1-3\" DomainNumber=\"1\" StationNumber=\"2\" ModuleType=\"SAI143\" Train=\"0\" NodeNumber=\"1\" SlotNumber=\"3\" />" +

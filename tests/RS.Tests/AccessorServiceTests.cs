@@ -112,13 +112,15 @@ namespace RS.Tests
         {
             var agentPort = Environment.GetEnvironmentVariable(CIMAgentConfiguration4Agent.Setting_ServicePort);
             Services.UseFreePort();
-            var accessorPort = Environment.GetEnvironmentVariable(CIMAgentConfiguration4Agent.Setting_ServicePort);
+            int accessorPort;
+            NetTcpBinding binding;
+            new CIMAgentConfiguration4Agent().GetCIMAgentServerBinding(out accessorPort, out binding);
             using (var host = new CIMAgentAddOnRS().CreateAccessorService())
             {
                 Environment.SetEnvironmentVariable(Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AccessorService.CIMAgentAccessConfiguration.Setting_AgentPort, agentPort);
                 host.Open();
                 var address = string.Format("net.tcp://localhost:{0}/Welbetor/CIMAccessorServiceRS", accessorPort);
-                var channels = new ChannelFactory<ICIMAccessorServiceRS>(new NetTcpBinding { MaxReceivedMessageSize = 16 * 1024 * 1024 }, address);
+                var channels = new ChannelFactory<ICIMAccessorServiceRS>(binding, address);
                 try
                 {
                     return channels.CreateChannel().GetSCSInfo(args);

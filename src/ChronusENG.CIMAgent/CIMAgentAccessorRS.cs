@@ -77,7 +77,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
                             communicationObject.Abort();
                         }
                     }
-                    catch (ContextMarshalException)
+                    catch (CommunicationException)
                     {
                         communicationObject.Abort();
                     }

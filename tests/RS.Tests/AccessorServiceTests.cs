@@ -11,6 +11,7 @@ using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AccessorService.Accessor;
 using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AccessorService.Accessor.Args;
 using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AccessorService.Accessor.Result;
 using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AgentService;
+using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AgentService.Collector;
 using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS;
 using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AccessorService;
 using Xunit;
@@ -96,6 +97,18 @@ namespace RS.Tests
         }
 
         [Fact]
+        public void ConnectionDroppedWhileClosingIsRetriedWithANewProxy()
+        {
+            var proxies = new DroppingProxyFactory();
+            var accessor = new CIMAgentAccessorRS("127.0.0.1", proxies);
+            string xml;
+            System.Collections.Generic.IDictionary<string, string> attachments;
+
+            Assert.Equal(AgentResult.Success, accessor.GetSCSInfo(args.AddressXml, out xml, out attachments, new WCFInfoHolder()));
+            Assert.Equal(2, proxies.Created);
+        }
+
+        [Fact]
         public void CallerWithoutAccessRightsGetsNoAuthority()
         {
             var reply = new CIMAccessorServiceRS(new NoRightsBroker()).GetSCSInfo(args);
@@ -130,6 +143,57 @@ namespace RS.Tests
                     channels.Abort();
                 }
             }
+        }
+
+        /// <summary>Its first proxy loses the connection: the call and the close fail with a communication error.</summary>
+        private class DroppingProxyFactory : IServiceProxyFactory<ICIMAgentServiceRS>
+        {
+            public int Created { get; private set; }
+
+            public ICIMAgentServiceRS Create(string ipAddress) { return new DroppingProxy { Drops = Created++ == 0 }; }
+        }
+
+        private class DroppingProxy : ICIMAgentServiceRS, ICommunicationObject, IWCFHeaderRWCreator
+        {
+            public bool Drops { get; set; }
+
+            public AgentResult GetSCSInfo(string arguments, out string xml, out System.Collections.Generic.IDictionary<string, string> attachments)
+            {
+                if (Drops) throw new CommunicationException("The connection was dropped.");
+                xml = "<SCSRevInf Status=\"Success\" />";
+                attachments = new System.Collections.Generic.Dictionary<string, string>();
+                return AgentResult.Success;
+            }
+
+            public IWCFHeaderRW CreateWCFHeaderRW(WCFInfoHolder holder = null) { return new WCFHeaderRW(null, holder); }
+
+            public CommunicationState State { get { return CommunicationState.Opened; } }
+
+            public void Close() { if (Drops) throw new CommunicationException("The connection was dropped."); }
+
+            public void Close(TimeSpan timeout) { Close(); }
+
+            public void Abort() { }
+
+            public void Open() { }
+
+            public void Open(TimeSpan timeout) { }
+
+            public IAsyncResult BeginClose(AsyncCallback callback, object state) { throw new NotSupportedException(); }
+
+            public IAsyncResult BeginClose(TimeSpan timeout, AsyncCallback callback, object state) { throw new NotSupportedException(); }
+
+            public IAsyncResult BeginOpen(AsyncCallback callback, object state) { throw new NotSupportedException(); }
+
+            public IAsyncResult BeginOpen(TimeSpan timeout, AsyncCallback callback, object state) { throw new NotSupportedException(); }
+
+            public void EndClose(IAsyncResult result) { }
+
+            public void EndOpen(IAsyncResult result) { }
+
+#pragma warning disable 67 // never raised: the accessor only listens
+            public event EventHandler Closed, Closing, Faulted, Opened, Opening;
+#pragma warning restore 67
         }
 
         private class NoRightsBroker : ICIMAgentAccessorBroker

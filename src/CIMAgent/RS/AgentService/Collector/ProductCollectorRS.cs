@@ -173,7 +173,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector
                             using (var sr = new StreamReader(fileStream, Encoding.Default))
                             {
                                 productRevision = sr.ReadLine();
-                                return productRevision;
+                                return productRevision ?? string.Empty;
                             }
                         }
                     }

@@ -59,6 +59,10 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector.Re
             }
             finally
             {
+                if (process != null)
+                {
+                    process.Dispose();
+                }
                 DateTime endTime = DateTime.Now;
                 logger.Info(string.Format("Finish {0} {1} [{2} ms]", revInfPath, arguments, (endTime - startTime).TotalMilliseconds));
             }

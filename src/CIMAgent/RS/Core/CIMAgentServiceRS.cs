@@ -54,7 +54,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
         /// <summary>
         /// WCFヘッダの読み書きオブジェクト
         /// </summary>
-        private IWCFHeaderRW wchHeaderRW;
+        private IWCFHeaderRW wcfHeaderRW;
         
         /// <summary>
         /// コンストラクタ
@@ -82,7 +82,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
             }
             this.factory = factory;
             this.commonFactory = commonFactory;
-            this.wchHeaderRW = wcfHeaderRW;
+            this.wcfHeaderRW = wcfHeaderRW;
 
             logger = LoggerManager.Instance.GetLoggerByObject(this);
             SetRevisions();
@@ -212,12 +212,12 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
             var argDoc = new System.Xml.XmlDocument();
             argDoc.LoadXml(arguments);
             var nodes = argDoc.SelectNodes("//Modules/*");
-            IDictionary<string, string> ecmPrivetAttachments;
+            IDictionary<string, string> ecmPrivateAttachments;
             foreach (System.Xml.XmlNode node in nodes)
             {
                 string ecmElem;
                 var moduleArg = this.CreateModuleArguments(node);
-                AgentResult resultEcm = moduleAccess.GetInfo(moduleArg, out ecmElem, out ecmPrivetAttachments);
+                AgentResult resultEcm = moduleAccess.GetInfo(moduleArg, out ecmElem, out ecmPrivateAttachments);
                 if (resultEcm == AgentResult.Success || resultEcm == AgentResult.Warning)
                 {
                     if (!String.IsNullOrEmpty(ecmElem))
@@ -225,7 +225,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
                         // XPathErrorはここでは出力されないハズ。
                         navigator.AppendChild(ecmElem);
                     }
-                    foreach (var item in ecmPrivetAttachments)
+                    foreach (var item in ecmPrivateAttachments)
                     {
                         attachments.Add(item);
                     }
@@ -290,9 +290,9 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
         private WCFInfoHolder ReadWriteWCFHeader(string methodName)
         {
             var wcfHeaderInfo = new WCFInfoHolder();
-            this.wchHeaderRW.WCFHeaderInfo = wcfHeaderInfo;
+            this.wcfHeaderRW.WCFHeaderInfo = wcfHeaderInfo;
             // WCFヘッダの読み込み
-            this.wchHeaderRW.ReadHeaderToWCFHolder(methodName, true);
+            this.wcfHeaderRW.ReadHeaderToWCFHolder(methodName, true);
             // 引数に加えてCIM Agentが動作する機材名も書き出す(CIM ServerがCIM Agentが動くPCの名前を取れないため)
             wcfHeaderInfo.AddHeaderArgs(WCFInfoHolder.WCFHeader_PC_Name, PCName);
 
@@ -301,8 +301,8 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
             wcfHeaderInfo.InputWCFHeader = wcfHeaderInfo.InputWCFHeader.Concat(AgentRevision.AddOnRevisions).ToDictionary(p => p.Key, p => p.Value);
 
             // WCFヘッダの書き込み
-            this.wchHeaderRW.WriteHeaderByWCFHolder(methodName);
-            return this.wchHeaderRW.WCFHeaderInfo;
+            this.wcfHeaderRW.WriteHeaderByWCFHolder(methodName);
+            return this.wcfHeaderRW.WCFHeaderInfo;
         }
 
         /// <summary>

@@ -21,8 +21,8 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
         public CIMAgentAddOnRS() : base()
         {
             this.IsEnable = ProductCollectorRS.IsRSInstalled();
-            this.Name = "RS";
-            this.Revision = "R1.03.00";
+            this.Name = AgentRevisionRS.Name;
+            this.Revision = AgentRevisionRS.Revision;
         }
 
         /// <summary>

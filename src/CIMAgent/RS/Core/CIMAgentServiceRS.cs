@@ -237,7 +237,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
             using (IXmlWriterWithEncoding writer = new XmlWriterWithEncoding())
             {
                 writer.WriteStartElement("RevInfArgument");
-                writer.WriteAttributeString("Revision", "R1.03.00");
+                writer.WriteAttributeString("Revision", AgentRevisionRS.Revision);
                 writer.WriteAttributeString("ComputerName", System.Net.Dns.GetHostName());
                 writer.WriteAttributeString("DateTime", $"{System.DateTime.Now.ToString("s")}{System.DateTime.Now.ToString("%K")}");
                 writer.WriteStartElement("IO");

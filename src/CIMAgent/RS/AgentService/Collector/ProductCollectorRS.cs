@@ -241,7 +241,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector
                 product = new RevisionData()
                 {
                     Type = Type,
-                    CIMRevision = "R1.03.00",
+                    CIMRevision = AgentRevisionRS.Revision,
                     IsEnableRevInf = false,
                 };
             }
@@ -251,7 +251,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector
                 {
                     Type = Type,
                     Revision = revision,
-                    CIMRevision = "R1.03.00",
+                    CIMRevision = AgentRevisionRS.Revision,
                     IsEnableRevInf = IsSupportedRevInf(),
                 };
             }

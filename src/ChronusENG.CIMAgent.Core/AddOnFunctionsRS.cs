@@ -42,21 +42,21 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
         /// AddOnFunctionsクラスコンストラクタ
         /// </summary>
         /// <param name="factory">コレクターファクトリー</param>
-        /// <param name="commonFactory_">共通コレクターファクトリー。</param>
+        /// <param name="commonFactory">共通コレクターファクトリー。</param>
         /// <remarks>テストコードで使用</remarks>
-        public AddOnFunctionsRS(ICollectorFactoryRS factory = null, ICollectorFactory commonFactory_ = null)
+        public AddOnFunctionsRS(ICollectorFactoryRS factory = null, ICollectorFactory commonFactory = null)
         {
             if(null == factory)
             {
-                factory = new Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector.CollectorFactoryRS();
+                factory = new CollectorFactoryRS();
             }
             this.rsFactory = factory;
 
-            if (null == commonFactory_)
+            if (null == commonFactory)
             {
-                commonFactory_ = new Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AgentService.Collector.CollectorFactory();
+                commonFactory = new CollectorFactory();
             }
-            this.commonFactory = commonFactory_;
+            this.commonFactory = commonFactory;
 
             this.logger = LoggerManager.Instance.GetLoggerByObject(this);
         }

@@ -3,6 +3,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
     using System.ServiceModel;
     using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AccessorService;
     using Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.AgentService.Collector;
+    using Welbetor.IA.iPCS.ChronusENG.Log;
 
     /// <summary>
     /// CIMAgentServiceProxy 生成Factoryクラス
@@ -33,15 +34,14 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
             CIMAgentAccessConfiguration accessConfiguration = new CIMAgentAccessConfiguration();
             accessConfiguration.GetBinding(ipAddress, out accessPortNumber, out binding);
 
-            Welbetor.IA.iPCS.ChronusENG.Log.ILogger logger = Welbetor.IA.iPCS.ChronusENG.Log.LoggerManager.Instance.GetLoggerByObject(this);
+            ILogger logger = LoggerManager.Instance.GetLoggerByObject(this);
             logger.Info(string.Format("NetTcpBinding.MaxBufferSize:{0}", binding.MaxBufferSize));
             logger.Info(string.Format("NetTcpBinding.OpenTimeout:{0}", binding.OpenTimeout));
             logger.Info(string.Format("NetTcpBinding.CloseTimeout:{0}", binding.CloseTimeout));
             logger.Info(string.Format("NetTcpBinding.SendTimeout:{0}", binding.SendTimeout));
 
             EndpointAddress address = new EndpointAddress(string.Format(@"net.tcp://{0}:{1}/Welbetor/CIMAgentServiceRS", ipAddress, accessPortNumber));
-            CIMAgentServiceProxyRS proxy = new CIMAgentServiceProxyRS(binding, address);
-            return proxy;
+            return new CIMAgentServiceProxyRS(binding, address);
         }
     }
 }

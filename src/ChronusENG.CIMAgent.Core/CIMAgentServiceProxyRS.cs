@@ -10,7 +10,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
     /// CIMAgentServiceのIFを実装したProxyクラス
     /// </summary>
     public class CIMAgentServiceProxyRS
-        : ClientBase<ICIMAgentServiceRS>, ICIMAgentServiceRS, Welbetor.IA.iPCS.ChronusENG.CIMAccessor.Utility.IWCFHeaderRWCreator
+        : ClientBase<ICIMAgentServiceRS>, ICIMAgentServiceRS, IWCFHeaderRWCreator
     {
         /// <summary>
         /// CIMAgentServiceIF 生成

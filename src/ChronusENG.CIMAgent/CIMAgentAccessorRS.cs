@@ -186,7 +186,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
                         Stopwatch watch = new Stopwatch();
                         try
                         {
-                            using (IWCFHeaderRW wcfHeaderRW = ((this.proxy as IWCFHeaderRWCreator)).CreateWCFHeaderRW(holder))
+                            using (IWCFHeaderRW wcfHeaderRW = (this.proxy as IWCFHeaderRWCreator).CreateWCFHeaderRW(holder))
                             {
                                 wcfHeaderRW.WriteHeaderByWCFHolder(name);
 

@@ -318,7 +318,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS
             if (e is CIMAgentException)
             {
                 result = ((CIMAgentException)e).Result;
-                switch (((CIMAgentException)e).Result)
+                switch (result)
                 {
                     case AgentResult.Warning:
                         logger.Warn(string.Format("{0} returned {1} status.", methodName, AgentResult.Warning), e);

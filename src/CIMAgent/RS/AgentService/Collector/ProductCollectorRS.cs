@@ -278,10 +278,10 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector
 
                 foreach (var patchFile in rsPatchFiles.OrderBy(x => x).ToList())
                 {
-                    var patchFileName = ConvertPatchRevisionAsFormat(Path.GetFileNameWithoutExtension(patchFile));
+                    var patchRevision = ConvertPatchRevisionAsFormat(Path.GetFileNameWithoutExtension(patchFile));
 
-                    if (!string.IsNullOrEmpty(patchFileName) &&
-                        string.CompareOrdinal(revision, patchFileName) < 0)
+                    if (!string.IsNullOrEmpty(patchRevision) &&
+                        string.CompareOrdinal(revision, patchRevision) < 0)
                     {
                         var patch = new PatchData()
                         {

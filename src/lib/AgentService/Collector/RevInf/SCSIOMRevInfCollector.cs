@@ -26,7 +26,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector.Re
         private int train;
         private int domain;
         private int station;
-        private string name;
+        private string moduleType;
         private int node;
         private int unit;
         private int slot;
@@ -58,13 +58,13 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector.Re
             this.keyName = this.GetXmlValue<String>(doc, "//IO/@Name", "");
             this.domain = this.GetXmlValue(doc, "//IO/@Domain", 0);
             this.station = this.GetXmlValue(doc, "//IO/@Station", 0);
-            this.name = this.GetXmlValue<String>(doc, "//IO/@ModuleType", "");
+            this.moduleType = this.GetXmlValue<String>(doc, "//IO/@ModuleType", "");
             this.train = this.GetXmlValue(doc, "//IO/@Train", 0);
             this.node = this.GetXmlValue(doc, "//IO/@Node", 0);
             this.unit = this.GetXmlValue(doc, "//IO/@Unit", -1);
             this.slot = this.GetXmlValue(doc, "//IO/@Slot", 0);
 
-            string moduleTypeArg = (this.name ?? string.Empty).Replace("\"", string.Empty).Replace("\\", string.Empty);
+            string moduleTypeArg = (this.moduleType ?? string.Empty).Replace("\"", string.Empty).Replace("\\", string.Empty);
             this.arguments = string.Format("-F {0} -I \"{1}\"", (this.domain * 256) + this.station, moduleTypeArg);
             if (this.unit < 0)
             {
@@ -115,7 +115,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector.Re
                 {
                     writer.WriteElementString(Element_SlotNumber, this.slot.ToString());
                 }
-                writer.WriteElementString(Element_ModuleType, this.name);
+                writer.WriteElementString(Element_ModuleType, this.moduleType);
                 return writer.Close();
             }
         }
@@ -164,7 +164,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AgentService.Collector.Re
                     writer.WriteElementString(Element_SlotNumber, slot ?? this.slot.ToString());
                 }
 
-                writer.WriteElementString(Element_ModuleType, reader.GetValue(@"^Type[ ]*:[ ]*(?<target>.*)$") ?? this.name);
+                writer.WriteElementString(Element_ModuleType, reader.GetValue(@"^Type[ ]*:[ ]*(?<target>.*)$") ?? this.moduleType);
                 writer.WriteElementString(Element_ModuleAndFirmRevision, iomModel);
                 writer.WriteElementString(Element_SerialNumber, reader.GetValue(@"^Serial No.?[ ]*:[ ]*(?<target>.*)$"));
                 writer.WriteElementString(Element_FPGARevision, reader.GetValue(@"^FPGA Revision[ ]*:[ ]*(?<target>.*)$"));

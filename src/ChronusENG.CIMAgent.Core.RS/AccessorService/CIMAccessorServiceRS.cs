@@ -90,7 +90,7 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AccessorService
                 throw new ArgumentNullException("args");
             }
 
-            using (var l = new MethodLogger(logger, args.ToString(), MethodBase.GetCurrentMethod().Name))
+            using (var methodLogger = new MethodLogger(logger, args.ToString(), MethodBase.GetCurrentMethod().Name))
             {
                 ICIMAgentAccessorRS accessor = factoryForCIMAgentRS.GetAccessor(args.GetAgentAddressString());
                 AgentResult agentResult = accessor == null ? AgentResult.SYSTEM_ERROR : AgentResult.NORMAL_END;
@@ -118,19 +118,19 @@ namespace Welbetor.IA.iPCS.ChronusENG.CIMAgent.Core.RS.AccessorService
                 catch (CIMUserAuthenticationException exc)
                 {
                     logger.Error("GetSCSInfo is failed with CIMUserAuthenticationException.", exc);
-                    l.Result = exc.Message;
+                    methodLogger.Result = exc.Message;
                     return new GetSCSInfoRetVal(new ErrorXml("StationInfo", exc.Result).GetXml(""));
                 }
                 catch (CIMException exc)
                 {
                     logger.Error("GetSCSInfo is failed with CIMException.", exc);
-                    l.Result = exc.Message;
+                    methodLogger.Result = exc.Message;
                     agentResult = exc.Result;
                 }
                 catch (Exception exc)
                 {
                     logger.Error("GetSCSInfo is failed with Exception.", exc);
-                    l.Result = exc.Message;
+                    methodLogger.Result = exc.Message;
                     agentResult = AgentResult.SYSTEM_ERROR;
                 }
 
